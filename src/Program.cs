@@ -40,7 +40,7 @@ namespace ConsoleApplication2 {
                 if (line.Contains("#include")) {
                     // Text before "#include" is ignored and the rest must be exactly a quoted or
                     // bracketed name; a trailing comment makes the line match neither branch.
-                    var StringPart = line.Substring("#include".Length).TrimStart(new[] { ' ', '\t' });
+                    var StringPart = line.Substring(line.IndexOf("#include") + "#include".Length).TrimStart(new[] { ' ', '\t' });
                     if (StringPart.StartsWith("\"") && StringPart.EndsWith("\"")) {
                         // local includes
                         var fileinfo = StringPart.Trim(new[] { '"' });
@@ -93,9 +93,7 @@ namespace ConsoleApplication2 {
                                 foreach (var childline in childlines) if (!IncludeLines.Contains(childline)) result.Add(childline);
                             }
                             else {
-                                // lineno is zero-based, so the reported line is one less than an
-                                // editor shows.
-                                var missing = "// not found! \"" + fileinfo + "\" (referenced in '" + filename + "', line " + lineno + ")";
+                                var missing = "// not found! \"" + fileinfo + "\" (referenced in '" + filename + "', line " + (lineno + 1) + ")";
                                 if (!Missing.Contains(missing))
                                     Missing.Add(missing);
                             }
