@@ -69,13 +69,14 @@ namespace ConsoleApplication2 {
                                 // Recursion holds base names of the files on the current include
                                 // path, so a match means the include leads back to a file still
                                 // being processed.
-                                if (Recursion.Contains(fileinfo)) {
+                                var basefileinfo = fileinfo.Substring(fileinfo.LastIndexOf("\\") + 1);
+                                if (Recursion.Contains(basefileinfo)) {
                                     Circular.Add("// circular reference detected:");
                                     int ident = 0;
                                     foreach (var rec in Recursion) {
                                         // Each stack level is indented one space deeper; "!" marks
                                         // the file that closes the cycle.
-                                        if (rec == fileinfo) Circular.Add("// !  " + new string(' ', ident++) + rec);
+                                        if (rec == basefileinfo) Circular.Add("// !  " + new string(' ', ident++) + rec);
                                         else Circular.Add("//    " + new string(' ', ident++) + rec);
                                     }
                                     Circular.Add("// ! " + new string(' ', ident++) + "-> " + fileinfo);

@@ -64,5 +64,16 @@ check "-r references" '// b.h referenced in:
 // c.h referenced in:
 //    b.h' "$(sed -n '/referenced in:/,$p' out.txt)"
 
+cd "$(mktemp -d -p "$tmp")"
+printf '#include "sub\\b.h"\n' > main.cpp
+printf '#include "sub\\c.h"\n' > 'sub\b.h'
+printf '#include "sub\\b.h"\n' > 'sub\c.h'
+include . '*.cpp' out.txt >/dev/null 2>&1
+check "circular include with a backslash folder part" '// circular reference detected:
+//    ./main.cpp
+// !   b.h
+//      c.h
+// !    -> sub\b.h' "$(sed -n '/circular/,/^$/p' out.txt 2>/dev/null)"
+
 echo "$passed passed, $failed failed"
 [ "$failed" -eq 0 ]
