@@ -72,14 +72,14 @@ namespace ConsoleApplication2 {
                                 var basefileinfo = fileinfo.Substring(fileinfo.LastIndexOf("\\") + 1);
                                 if (Recursion.Contains(basefileinfo)) {
                                     Circular.Add("// circular reference detected:");
-                                    int ident = 0;
+                                    int indent = 0;
                                     foreach (var rec in Recursion) {
                                         // Each stack level is indented one space deeper; "!" marks
                                         // the file that closes the cycle.
-                                        if (rec == basefileinfo) Circular.Add("// !  " + new string(' ', ident++) + rec);
-                                        else Circular.Add("//    " + new string(' ', ident++) + rec);
+                                        if (rec == basefileinfo) Circular.Add("// !  " + new string(' ', indent++) + rec);
+                                        else Circular.Add("//    " + new string(' ', indent++) + rec);
                                     }
-                                    Circular.Add("// ! " + new string(' ', ident++) + "-> " + fileinfo);
+                                    Circular.Add("// ! " + new string(' ', indent++) + "-> " + fileinfo);
 
                                     // On a cycle the file currently being processed (last on the
                                     // stack) is banned, so later visits return nothing; it is
