@@ -102,8 +102,7 @@ namespace ConsoleApplication2 {
                     }
                     else if (StringPart.StartsWith("<") && StringPart.EndsWith(">")) {
                         //system includes
-                        var line2 = StringPart.Trim(new[] { '<', '>' });
-                        result.Add("// #include <" + line2 + ">");
+                        result.Add("// #include <" + StringPart.Trim(new[] { '<', '>' }) + ">");
                     }
                 }
             }
